@@ -1,0 +1,165 @@
+using System;
+using System.Collections;
+
+namespace Selvoro.System.Collections
+{
+	/// <summary>
+	/// Differs from regular property bag in a very important respect which is required by the database design code -
+	/// Does not throw an exception when setting a property that doesn't exist.
+	/// </summary>
+	/// <remarks>
+	/// April '02
+	/// </remarks>
+	public class PropertyBag : DictionaryBase
+	{
+		/// <summary>
+		/// Sealed forbids adding new names; values of existing names can still change until the bag
+		/// is read-only.
+		/// </summary>
+		private bool _sealed = false;
+		private bool _isReadOnly = false;
+
+		/// <summary>
+		/// initializes a property bag from the names and values in a datarow
+		/// </summary>
+		/// <param name="row">expects a complete row including default values for columns</param>
+		public PropertyBag(global::System.Data.DataRow row)
+		{
+			// Every column becomes a property, so later reads of any column name succeed even if
+			// the value is DBNull.
+			foreach(global::System.Data.DataColumn c in row.Table.Columns)
+				this.InnerHashtable.Add(c.ColumnName, row[c]);
+		}
+		public PropertyBag(string[] names, object[] values)
+		{
+			if(names.Length != values.Length)
+				throw new ArgumentException("PropertyBag() expects names' and values' counts to match");
+			for(int i=0;i<names.Length;i++)
+				this.InnerHashtable.Add(names[i], values[i]);
+		}
+		public PropertyBag() {}
+
+		public void AddProperty(string name)
+		{
+			this.AddProperty(name, null);
+		}
+		/// <summary>
+		/// Adding a name that already exists throws from the hashtable; sealing does not change
+		/// that.
+		/// </summary>
+		public void AddProperty(string name, object initialValue)
+		{
+			if(_sealed)
+				throw new InvalidOperationException("Cannot add new properties to a sealed property bag");
+			this.InnerHashtable.Add(name, initialValue);
+		}
+
+		public void Seal()
+		{
+			this._sealed = true;
+		}
+
+		public void MakeReadOnly()
+		{
+			this._isReadOnly = true;
+		}
+
+		public bool IsReadOnly
+		{
+			get {return this._isReadOnly;}
+			// Read-only is one-way: setting true is allowed any time, setting false always throws.
+			set
+			{
+				if(value == true)
+					_isReadOnly = true;
+				else
+					throw new InvalidOperationException("A property bag cannot be reverted to read-write state once it is made read-only");
+			}
+		}
+
+		public object this[string name]
+		{
+			get
+			{
+				if(!this.InnerHashtable.Contains(name))
+					throw new InvalidOperationException(String.Format("Property '{0}' does not exist", name));
+				return InnerHashtable[name];
+			}
+			// Setting an unknown name throws here, and the whole bag rejects writes once
+			// read-only.
+			set
+			{
+				if(this.IsReadOnly)
+					throw new InvalidOperationException("Properties cannot be altered in a read-only property bag");
+				if(!this.InnerHashtable.Contains(name))
+					throw new InvalidOperationException(String.Format("Property '{0}' does not exist", name));
+				this.InnerHashtable[name] = value;
+			}
+		}
+
+		/// <summary>
+		/// Existing names are overwritten even when sealed; only new names are refused. The
+		/// read-only flag is not checked here.
+		/// </summary>
+		public void CopyFrom(PropertyBag other)
+		{
+			foreach(DictionaryEntry de in other)
+			{
+				if(!InnerHashtable.Contains(de.Key))
+					if(_sealed)
+						throw new InvalidOperationException("Cannot add new properties to a sealed property bag");
+						
+				InnerHashtable[de.Key] = de.Value;
+			}
+		}
+
+
+		#region equals()/GetHashCode()
+
+		/// <summary>
+		/// Only this bag's keys are checked, so extra keys on the other bag are ignored, and a null
+		/// value on either side counts as unequal even when both are null.
+		/// </summary>
+		public override bool Equals(object obj)
+		{
+			if(!(obj is PropertyBag))
+				return false;
+			else
+			{
+				PropertyBag other = (PropertyBag)obj;
+
+				foreach(DictionaryEntry de in InnerHashtable)
+					if(de.Value == null || other.InnerHashtable[de.Key] == null || !de.Value.Equals(other.InnerHashtable[de.Key]))
+						return false;
+
+				return true;
+			}
+		}
+
+		public override int GetHashCode()
+		{
+			return InnerHashtable.GetHashCode();
+		}
+
+	
+		#endregion equals()/GetHashCode()
+
+		#region operator overrides
+
+		/// <summary>
+		/// Both operators call Equals on the left side, so a null left operand throws.
+		/// </summary>
+		public static bool operator ==(PropertyBag a, PropertyBag b)
+		{
+			return a.Equals(b);
+		}
+		public static bool operator !=(PropertyBag a, PropertyBag b)
+		{
+			return !a.Equals(b);
+		}
+
+		#endregion operator overrides
+
+
+	}
+}
