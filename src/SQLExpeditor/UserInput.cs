@@ -53,6 +53,11 @@ namespace SQLExpeditor
 			//
 			InitializeComponent();
 		}
+		[STAThread]
+		static void Main()
+		{
+			Application.Run(new UserInput());
+		}
 		protected override void Dispose( bool disposing )
 		{
 			if( disposing )

@@ -24,6 +24,17 @@ namespace Selvoro.System.Database.Design.SQL
 		{
 			base.List.Add(value);
 		}
+		/// <summary>
+		/// The names as the columns hold them, joined by ", "; with withOrder set each descending
+		/// column is followed by " DESC".
+		/// </summary>
+		public string GetColumnsList(bool withOrder)
+		{
+			string[] names = new string[base.Count];
+			for (int i=0; i<base.Count; i++)
+				names[i] = this[i].Name + (withOrder && this[i].Descending ? " DESC" : "");
+			return string.Join(", ", names);
+		}
 		public override bool Equals(object obj)
 		{
 			if (!(obj is SqlIndexColumnsCollection)) return false;

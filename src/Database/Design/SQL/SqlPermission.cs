@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Specialized;
-using Selvoro.System.ComponentModel;
 using System.Data;
 using Microsoft.Win32;
 

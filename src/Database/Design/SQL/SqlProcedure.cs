@@ -1,5 +1,4 @@
 using System;
-using Selvoro.System.ComponentModel;
 using Microsoft.Win32;
 
 namespace Selvoro.System.Database.Design.SQL

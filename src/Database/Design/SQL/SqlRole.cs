@@ -1,5 +1,4 @@
 using System;
-using Selvoro.System.ComponentModel;
 using System.Data;
 using Microsoft.Win32;
 

@@ -1,4 +1,3 @@
-using Selvoro.System.ComponentModel;
 using Microsoft.Win32;
 
 namespace Selvoro.System.Database.Design.SQL

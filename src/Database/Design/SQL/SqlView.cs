@@ -1,5 +1,4 @@
 using System;
-using Selvoro.System.ComponentModel;
 using System.Text;
 using Microsoft.Win32;
 
