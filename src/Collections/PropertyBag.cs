@@ -147,15 +147,15 @@ namespace Selvoro.System.Collections
 		#region operator overrides
 
 		/// <summary>
-		/// Both operators call Equals on the left side, so a null left operand throws.
+		/// Both operators call Equals on the left side; a null left operand equals only null.
 		/// </summary>
 		public static bool operator ==(PropertyBag a, PropertyBag b)
 		{
-			return a.Equals(b);
+			return (object)a == null ? (object)b == null : a.Equals(b);
 		}
 		public static bool operator !=(PropertyBag a, PropertyBag b)
 		{
-			return !a.Equals(b);
+			return !(a == b);
 		}
 
 		#endregion operator overrides

@@ -15,7 +15,7 @@ namespace SQLExpeditor.Tests
 			{
 				Assert.Equal(string.Format("{0} v.{1}", Application.ProductName, Application.ProductVersion), driver.Form.Text);
 				Assert.Same(driver.Control<object>("wizardWelcomePage1"), driver.Page);
-				Assert.Equal(1, driver.Control<ImageList>("imageList1").Images.Count);
+				Assert.Single(driver.Control<ImageList>("imageList1").Images);
 				Assert.NotNull(driver.Control<UtilityLibrary.Wizards.WizardWelcomePage>("wizardWelcomePage1").HeaderImage);
 				Assert.NotNull(driver.Form.Icon);
 			}

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using SQLExpeditor;
@@ -12,11 +14,27 @@ namespace SQLExpeditor.Tests
 	public class WizardDriver : IDisposable
 	{
 		public readonly UserInput Form = new UserInput();
+		/// <summary>
+		/// The text of each message box shown, which the driver then closes with OK.
+		/// </summary>
+		public readonly List<string> Messages = new List<string>();
+		private Timer closer = new Timer();
 
 		public WizardDriver()
 		{
 			this.Form.Show();
 			Application.DoEvents();
+			this.closer.Interval = 100;
+			this.closer.Tick += delegate
+			{
+				foreach(Form open in new List<Form>(Application.OpenForms.Cast<Form>()))
+					if(open.GetType().Name == "MessageBoxForm")
+					{
+						this.Messages.Add(Field<string>(open, "msgbox_text"));
+						open.Close();
+					}
+			};
+			this.closer.Start();
 		}
 		public static T Field<T>(object owner, string name)
 		{
@@ -48,6 +66,7 @@ namespace SQLExpeditor.Tests
 		}
 		public void Dispose()
 		{
+			this.closer.Dispose();
 			this.Form.Dispose();
 		}
 	}

@@ -140,9 +140,9 @@ namespace Selvoro.System.Database.Design.SQL
 			return true;
 		}
 
-		public static bool operator!=(SqlTable a, SqlTable b) => !a.Equals(b);
+		public static bool operator!=(SqlTable a, SqlTable b) => !(a == b);
 
-		public static bool operator==(SqlTable a, SqlTable b) => a.Equals(b);
+		public static bool operator==(SqlTable a, SqlTable b) => (object)a == null ? (object)b == null : a.Equals(b);
 
 		public override int GetHashCode () => Columns.GetHashCode ();
 

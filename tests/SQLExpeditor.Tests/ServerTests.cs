@@ -1,0 +1,136 @@
+using System;
+using System.Collections;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using Selvoro.System.Database.Design.SQL;
+using Xunit;
+
+namespace SQLExpeditor.Tests
+{
+	/// <summary>
+	/// The wizard's pages that talk to the server, against the SQL Server stand-in.
+	/// </summary>
+	public class ServerTests
+	{
+		private static void ConnectTo(WizardDriver driver, string server, bool windowsAuthentication)
+		{
+			driver.Press("nextButton");
+			// As after typing into the box: no recent server stays selected.
+			driver.Control<ComboBox>("ServerNameComboBox").SelectedIndex = -1;
+			driver.Form.ServerName = server;
+			driver.Form.WindowsAuthentication = windowsAuthentication;
+			driver.Press("nextButton");
+		}
+		private static void WalkToFinalPage(WizardDriver driver, string server, string userDatabase, string newDatabase)
+		{
+			ConnectTo(driver, server, true);
+			CheckedListBox list = driver.Control<CheckedListBox>("DatabaseListCheckedListBox");
+			list.SetItemChecked(list.Items.IndexOf(userDatabase), true);
+			driver.Press("nextButton");
+			driver.Form.NewSchemaDatabaseName = newDatabase;
+			driver.Press("nextButton");
+			driver.Press("nextButton");
+		}
+
+		[Fact]
+		public void ServerPageListsDatabasesWithEitherLoginAndStaysOnError()
+		{
+			using(StandIn server = new StandIn())
+				foreach(bool windowsAuthentication in new bool[] {true, false})
+					using(WizardDriver driver = new WizardDriver())
+					{
+						ConnectTo(driver, server.Server, windowsAuthentication);
+						Assert.Same(driver.Control<object>("SelectDatabasesPage"), driver.Page);
+						Assert.Equal(new string[] {"Inventory", "InventoryNew"}, driver.Control<CheckedListBox>("DatabaseListCheckedListBox").Items.Cast<string>());
+					}
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			string silent = "127.0.0.1," + ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			using(WizardDriver driver = new WizardDriver())
+			{
+				ConnectTo(driver, silent, true);
+				Assert.Single(driver.Messages);
+				Assert.Same(driver.Control<object>("SelectServerWizardPage"), driver.Page);
+			}
+		}
+		[Fact]
+		public void DatabasePageCountsTicksAndSkipsSchemaTypePage()
+		{
+			using(StandIn server = new StandIn())
+			using(WizardDriver driver = new WizardDriver())
+			{
+				ConnectTo(driver, server.Server, true);
+				CheckedListBox list = driver.Control<CheckedListBox>("DatabaseListCheckedListBox");
+				Label count = driver.Control<Label>("SelectedDBCountLabel");
+				driver.Press("nextButton");
+				Assert.Equal(new string[] {"You have to select at least one database to be upgraded"}, driver.Messages);
+				Assert.Same(driver.Control<object>("SelectDatabasesPage"), driver.Page);
+				list.SetItemChecked(0, true);
+				list.SetItemChecked(1, true);
+				Assert.Equal("2 database(s) are selected", count.Text);
+				list.SetItemChecked(1, false);
+				Assert.Equal("1 database(s) are selected", count.Text);
+				driver.Press("nextButton");
+				Assert.Same(driver.Control<object>("DatabaseSchemaLocationWizardPage"), driver.Page);
+				Assert.Equal(new string[] {"Inventory", "InventoryNew"}, driver.Control<ComboBox>("NewSchemaComboBox").Items.Cast<string>());
+				driver.Press("backButton");
+				Assert.Same(driver.Control<object>("SelectDatabasesPage"), driver.Page);
+			}
+		}
+		[Fact]
+		public void FinishUpgradesTheTickedDatabaseToTheReference()
+		{
+			WizardDriver.ClearSettings();
+			using(StandIn server = new StandIn())
+			{
+				using(WizardDriver driver = new WizardDriver())
+				{
+					WalkToFinalPage(driver, server.Server, "Inventory", "InventoryNew");
+					string summary = driver.Control<UtilityLibrary.Wizards.WizardFinalPage>("WizardFinalPage").Description2;
+					Assert.Contains(server.Server, summary);
+					Assert.Contains(" - InventoryNew\r\n", summary);
+					Assert.EndsWith(" - Inventory", summary);
+					driver.Press("nextButton");
+					Assert.Equal(new string[] {"Upgrade(s) are completed"}, driver.Messages);
+				}
+				SqlDatabaseDesign user = new SqlDatabaseDesign(server.ConnectionString("Inventory"));
+				SqlDatabaseDesign reference = new SqlDatabaseDesign(server.ConnectionString("InventoryNew"));
+				Assert.Equal(reference.Objects.Keys.Cast<string>().OrderBy(name => name), user.Objects.Keys.Cast<string>().OrderBy(name => name));
+				foreach(string name in reference.Objects.Keys)
+					Assert.True(user.Objects[name].Equals(reference.Objects[name]), name);
+			}
+			WizardDriver.ClearSettings();
+		}
+		[Fact]
+		public void FinishSavesSettingsOnlyWhenTicked()
+		{
+			WizardDriver.ClearSettings();
+			using(StandIn server = new StandIn())
+			{
+				using(WizardDriver driver = new WizardDriver())
+				{
+					WalkToFinalPage(driver, server.Server, "Inventory", "Inventory");
+					driver.Form.LoginName = "operator";
+					driver.Press("nextButton");
+				}
+				using(WizardDriver driver = new WizardDriver())
+				{
+					Assert.Equal(server.Server, driver.Form.ServerName);
+					Assert.Equal("operator", driver.Form.LoginName);
+				}
+				WizardDriver.ClearSettings();
+				using(WizardDriver driver = new WizardDriver())
+				{
+					WalkToFinalPage(driver, server.Server, "Inventory", "Inventory");
+					driver.Control<CheckBox>("SaveSettingsCheckBox").Checked = false;
+					driver.Press("nextButton");
+				}
+				using(WizardDriver driver = new WizardDriver())
+					Assert.Equal("", driver.Form.ServerName);
+			}
+		}
+	}
+}
