@@ -649,7 +649,12 @@ namespace SQLExpeditor
 		private void AddServerToList(string server)
 		{
 			if(this.ServerNameComboBox.Items.Contains(""))
+			{
 				this.ServerNameComboBox.Items.Remove("");
+				// Under mono the box keeps the blank item selected when its text is set in code, and
+				// removing that item clears the text, so the server is put back.
+				this.ServerNameComboBox.Text = server;
+			}
 			if(!this.ServerNameComboBox.Items.Contains(server))
 				this.ServerNameComboBox.Items.Add(server);
 		}

@@ -17,8 +17,6 @@ namespace SQLExpeditor.Tests
 		private static void ConnectTo(WizardDriver driver, string server, bool windowsAuthentication)
 		{
 			driver.Press("nextButton");
-			// As after typing into the box: no recent server stays selected.
-			driver.Control<ComboBox>("ServerNameComboBox").SelectedIndex = -1;
 			driver.Form.ServerName = server;
 			driver.Form.WindowsAuthentication = windowsAuthentication;
 			driver.Press("nextButton");
@@ -34,6 +32,51 @@ namespace SQLExpeditor.Tests
 			driver.Press("nextButton");
 		}
 
+		/// <summary>
+		/// Presses "..." and, in the dialog, picks the listed server and OK, or Cancel; gives what
+		/// the dialog listed.
+		/// </summary>
+		private static string[] PickServer(WizardDriver driver, bool ok)
+		{
+			string[] listed = null;
+			using(Timer timer = new Timer())
+			{
+				timer.Interval = 100;
+				timer.Tick += delegate
+				{
+					foreach(Form open in Application.OpenForms.Cast<Form>().ToArray())
+						if(open is PickServerForm && listed == null)
+						{
+							ListBox list = WizardDriver.Field<ListBox>(open, "ServerListBox");
+							listed = list.Items.Cast<string>().ToArray();
+							list.SelectedIndex = listed.Length - 1;
+							WizardDriver.Field<Button>(open, ok ? "OKButton" : "CancelButton1").PerformClick();
+						}
+				};
+				timer.Start();
+				driver.Control<Button>("DataServerChooseButton").PerformClick();
+			}
+			return listed;
+		}
+
+		[Fact]
+		public void SearchListsTheStandInAndOkPutsItIntoTheServerBoxOnce()
+		{
+			WizardDriver.ClearSettings();
+			using(StandIn server = new StandIn())
+			using(WizardDriver driver = new WizardDriver())
+			{
+				driver.Press("nextButton");
+				Assert.Equal(new string[] {server.Server}, PickServer(driver, true));
+				Assert.Equal(server.Server, driver.Form.ServerName);
+				PickServer(driver, true);
+				Assert.Equal(new string[] {server.Server}, driver.Form.RecentServerList);
+				driver.Form.ServerName = "OTHER";
+				PickServer(driver, false);
+				Assert.Equal("OTHER", driver.Form.ServerName);
+				Assert.Equal(new string[] {server.Server}, driver.Form.RecentServerList);
+			}
+		}
 		[Fact]
 		public void ServerPageListsDatabasesWithEitherLoginAndStaysOnError()
 		{
