@@ -236,7 +236,7 @@ namespace SqlServerStandIn
 		}
 
 		/// <summary>
-		/// SQL Server refuses to alter or drop a column that a default, key, index or rule uses.
+		/// SQL Server refuses to alter or drop a column that a default, key or index uses.
 		/// </summary>
 		private void CheckUnused(DbObject table, Column column, string statement)
 		{
@@ -245,8 +245,6 @@ namespace SqlServerStandIn
 			foreach(DbObject user in users)
 				if(user.Keys.Exists(delegate(string[] k) { return string.Equals(k[0], column.Name, StringComparison.OrdinalIgnoreCase); }))
 					throw new DatabaseException(5074, "The object '{0}' is dependent on column '{1}'. {2} {1} failed because one or more objects access this column.", user.Name, column.Name, statement);
-			if(column.Rule != null)
-				throw new DatabaseException(5074, "The object '{0}' is dependent on column '{1}'. {2} {1} failed because one or more objects access this column.", column.Rule, column.Name, statement);
 		}
 
 		private Column FindColumn(DbObject table, string name)

@@ -1,10 +1,8 @@
 using System;
-using System.Collections;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
-using Selvoro.System.Database.Design.SQL;
 using Xunit;
 
 namespace SQLExpeditor.Tests
@@ -139,11 +137,7 @@ namespace SQLExpeditor.Tests
 					driver.Press("nextButton");
 					Assert.Equal(new string[] {"Upgrade(s) are completed"}, driver.Messages);
 				}
-				SqlDatabaseDesign user = new SqlDatabaseDesign(server.ConnectionString("Inventory"));
-				SqlDatabaseDesign reference = new SqlDatabaseDesign(server.ConnectionString("InventoryNew"));
-				Assert.Equal(reference.Objects.Keys.Cast<string>().OrderBy(name => name), user.Objects.Keys.Cast<string>().OrderBy(name => name));
-				foreach(string name in reference.Objects.Keys)
-					Assert.True(user.Objects[name].Equals(reference.Objects[name]), name);
+				UpgradeTests.AssertSameDesign(server, "Inventory", "InventoryNew");
 			}
 			WizardDriver.ClearSettings();
 		}

@@ -90,6 +90,17 @@ namespace Selvoro.System.Database.Design
 			// Caps the passes at four, so a create that keeps succeeding but never matches still
 			// ends.
 			int loop = 0;
+			// Outdated objects that are kept, loaded now, so that one dropped on the way together
+			// with an object it depends on is created again.
+			ArrayList keptNames = new ArrayList();
+			DatabaseDesignObjects keptObjects = new DatabaseDesignObjects();
+			if(!this.DropOldObjects)
+				foreach(string objName in GetObjectsInDependancyOrder())
+					if(!newSchema.Objects.Contains(objName) && this.Objects[objName].Properties != null)
+					{
+						keptNames.Add(objName);
+						keptObjects.Add(this.Objects[objName]);
+					}
 
 			do
 			{
@@ -132,6 +143,9 @@ namespace Selvoro.System.Database.Design
 					else
 						objectsToUpdate.Add(objName);
 				}
+				foreach(string objName in keptNames)
+					if(!this.Objects.Contains(objName))
+						objectsToUpdate.Add(objName);
 
 				// update changed and missing objects
 				Console.WriteLine("\nUpdating objects... \n");
@@ -145,8 +159,10 @@ namespace Selvoro.System.Database.Design
 						{
 							if(this.Objects.Contains(objName))
 								this.Objects[objName].UpdateTo(newSchema.Objects[objName]);
-							else
+							else if(newSchema.Objects.Contains(objName))
 								this.CreateNewObject(newSchema.Objects[objName]);
+							else
+								this.CreateNewObject(keptObjects[objName]);
 							// Any successful change schedules another pass, since a create that
 							// failed earlier may now succeed.
 							doAnotherLoop = true;

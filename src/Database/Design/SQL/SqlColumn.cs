@@ -293,8 +293,13 @@ namespace Selvoro.System.Database.Design.SQL
 
 		}
 
+		/// <summary>
+		/// As for ALTER COLUMN, a default bound to the column is dropped first.
+		/// </summary>
 		public void DeleteFromDatabase()
 		{
+			if (_wasDefaultName != "")
+				Table.DB.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] DROP CONSTRAINT [{1}];", TableName, _wasDefaultName)});
 			Table.DB.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] DROP COLUMN [{1}];", TableName, Name)});
 
 		}

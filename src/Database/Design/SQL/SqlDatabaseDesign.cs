@@ -39,7 +39,7 @@ namespace Selvoro.System.Database.Design.SQL{
 
 		// Object REFRESH VIEW collection
 		StringCollection	_viewsForRefresh;
-		ArrayList			_sqlStatements;
+		ArrayList			_sqlStatements = new ArrayList();
 		ArrayList			_failedStatements;
 
 		// Query Timeout
@@ -697,7 +697,7 @@ namespace Selvoro.System.Database.Design.SQL{
 
 				// A batch is recorded only after every statement in it has succeeded. A failure
 				// partway through leaves the earlier statements of that batch already executed but
-				// not recorded. _sqlStatements must be created first by OnUpdateSchemaStarting.
+				// not recorded. OnUpdateSchemaStarting starts a new list for each pass.
 				_sqlStatements.Add(sqlCommands);
 			}
 			catch{
@@ -835,11 +835,12 @@ namespace Selvoro.System.Database.Design.SQL{
 				if(!targetPermissions.Contains(dropPermission.QualifiedName))
 					removePermissions.Add(dropPermission.QualifiedName);
 			foreach(string permissionToRemove in removePermissions){
-				// A permission is dropped only when the reference schema still holds its object.
-				// It is removed from the list in every case, so the loop below never compares
-				// against it.
-				if(newSchema.Objects.Contains(((SqlPermission)dbPermissions[permissionToRemove]).ObjectName))
-					dbPermissions[permissionToRemove].DeleteFromDatabase();
+				// A permission is dropped only when the reference schema still holds its object,
+				// looked up by its qualified name. It is removed from the list in every case, so
+				// the loop below never compares against it.
+				SqlPermission oldPermission = (SqlPermission)dbPermissions[permissionToRemove];
+				if(newSchema.Objects.Contains(oldPermission.Properties["ObjectXType"] + "." + oldPermission.ObjectName))
+					oldPermission.DeleteFromDatabase();
 
 				dbPermissions.Remove(permissionToRemove);
 			}

@@ -201,6 +201,16 @@ namespace Selvoro.System.Database.Design.SQL
 		}
 
 		/// <summary>
+		/// Permissions are not among the design's objects, so a changed one is revoked and given
+		/// again here rather than through DeleteObject.
+		/// </summary>
+		public override void UpdateTo(DatabaseDesignObject newSchema)
+		{
+			DeleteFromDatabase();
+			newSchema.CreateInDatabase(DB);
+		}
+
+		/// <summary>
 		/// Permissions take no action when an object they refer to is dropped or changed.
 		/// </summary>
 		public override void RemoveDependancyOn(string objName, bool isDeleteAction)

@@ -69,12 +69,12 @@ namespace Selvoro.System.Database.Design.SQL
 			// The rule has to exist before sp_bindrule can refer to it.
 			base.CreateInDatabase (db);
 			foreach(string Binding in Bindings)
-				CreateBinding (Binding);
+				CreateBinding (db, Binding);
 		}
 
-		private void CreateBinding(string binding)
+		private void CreateBinding(DatabaseDesign db, string binding)
 		{
-			SqlDatabaseDesign Db = SqlObject.ConvertToSqlDb(DB,  "SqlRule.CreateBinding");
+			SqlDatabaseDesign Db = SqlObject.ConvertToSqlDb(db,  "SqlRule.CreateBinding");
 			Db.ExecuteNonQuery (new string[] {
 				string.Format ("sp_bindrule '{0}','{1}'", Name.Replace("'", "''"), binding.Replace("'", "''"))});
 		}
@@ -122,7 +122,7 @@ namespace Selvoro.System.Database.Design.SQL
 				if(!Bindings.Contains(Binding))
 				{
 					Bindings.Add (Binding);
-					CreateBinding (Binding);
+					CreateBinding (DB, Binding);
 				}
 			
 		}

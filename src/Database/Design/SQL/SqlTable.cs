@@ -128,9 +128,10 @@ namespace Selvoro.System.Database.Design.SQL
 			SqlTable Table = (SqlTable)obj;
 			
 			// Two tables are equal when they have the same column names and the matching columns
-			// compare equal; the table name is ignored.
+			// compare equal; the table name is ignored. A column that only this table has counts
+			// only where old objects are dropped, since UpdateTo keeps it otherwise.
 			foreach(SqlColumn Column in Columns)
-				if(Column != Table.Columns[Column.Name])
+				if(Column != Table.Columns[Column.Name] && (Table.Columns.Contains(Column.Name) || DB == null || DB.DropOldObjects))
 					return false;
 					
 			foreach(SqlColumn Column in Table.Columns)
