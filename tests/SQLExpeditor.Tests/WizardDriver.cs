@@ -15,7 +15,7 @@ namespace SQLExpeditor.Tests
 	{
 		public readonly UserInput Form = new UserInput();
 		/// <summary>
-		/// The text of each message box shown, which the driver then closes with OK.
+		/// The text of each message box shown, which the driver then answers with Ignore.
 		/// </summary>
 		public readonly List<string> Messages = new List<string>();
 		private Timer closer = new Timer();
@@ -31,7 +31,7 @@ namespace SQLExpeditor.Tests
 					if(open.GetType().Name == "MessageBoxForm")
 					{
 						this.Messages.Add(Field<string>(open, "msgbox_text"));
-						open.Close();
+						open.DialogResult = DialogResult.Ignore;
 					}
 			};
 			this.closer.Start();
