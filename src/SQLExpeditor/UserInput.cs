@@ -796,15 +796,16 @@ namespace SQLExpeditor
 		}
 		
 		/// <summary>
-		/// Settings are saved before the form closes, while the controls still hold the user's
+		/// Settings are saved before the form is hidden, while the controls still hold the user's
 		/// choices; DatabaseList and the other values are still read from the form's controls after
-		/// Close.
+		/// Hide. The form is hidden rather than closed, since under mono closing the main form ends
+		/// the program before the closing message shows; Application.Exit closes it at the end.
 		/// </summary>
 		private void wizardForm1_Finish(object sender, UtilityLibrary.Wizards.WizardForm.EventNextArgs e)
 		{
 			if(this.SaveSettingsCheckBox.Checked)
 				this.SaveSettings();
-			this.Close();
+			this.Hide();
 			foreach(string userDatabase in this.DatabaseList)
 				this.UpdateDatabase(this.ServerName,this.NewSchemaDatabaseName,userDatabase,Convert.ToInt32(this.QueryTimeoutTextBox.Text),this.DropOldObjectsCheckBox.Checked);
 			MessageBox.Show("Upgrade(s) are completed","SQL Expeditor",MessageBoxButtons.OK,MessageBoxIcon.Information);
