@@ -138,14 +138,8 @@ namespace SqlServerStandIn
 		{
 			DbObject table = new DbObject();
 			table.Name = name;
-			List<DbObject> defaults = new List<DbObject>();
 			foreach(string part in SplitList(definition))
-			{
-				Column column = this.ParseColumn(table, part);
-				if(table.Columns.Exists(delegate(Column c) { return string.Equals(c.Name, column.Name, StringComparison.OrdinalIgnoreCase); }))
-					throw new DatabaseException(2705, "Column names in each table must be unique. Column name '{0}' in table '{1}' is specified more than once.", column.Name, name);
-				table.Columns.Add(column);
-			}
+				this.AddColumn(table, this.ParseColumn(table, part));
 			this.Add(table, "U", null);
 			foreach(Column column in table.Columns)
 				if(column.Default != null)
@@ -195,11 +189,9 @@ namespace SqlServerStandIn
 			else if((m = Match(action, @"^ADD\s+(.*)$")).Success)
 			{
 				Column column = this.ParseColumn(table, m.Groups[1].Value);
-				if(table.Columns.Exists(delegate(Column c) { return string.Equals(c.Name, column.Name, StringComparison.OrdinalIgnoreCase); }))
-					throw new DatabaseException(2705, "Column names in each table must be unique. Column name '{0}' in table '{1}' is specified more than once.", column.Name, table.Name);
+				this.AddColumn(table, column);
 				if(column.Default != null)
 					this.Add(column.Default, "D", table);
-				table.Columns.Add(column);
 			}
 			else if((m = Match(action, @"^ALTER\s+COLUMN\s+" + Id + @"\s+(ADD|DROP)\s+ROWGUIDCOL$")).Success)
 				this.FindColumn(table, Unquote(m.Groups[1].Value)).RowGuid = m.Groups[2].Value.ToUpper() == "ADD";
@@ -247,6 +239,12 @@ namespace SqlServerStandIn
 					throw new DatabaseException(5074, "The object '{0}' is dependent on column '{1}'. {2} {1} failed because one or more objects access this column.", user.Name, column.Name, statement);
 		}
 
+		private void AddColumn(DbObject table, Column column)
+		{
+			if(table.Columns.Exists(delegate(Column c) { return string.Equals(c.Name, column.Name, StringComparison.OrdinalIgnoreCase); }))
+				throw new DatabaseException(2705, "Column names in each table must be unique. Column name '{0}' in table '{1}' is specified more than once.", column.Name, table.Name);
+			table.Columns.Add(column);
+		}
 		private Column FindColumn(DbObject table, string name)
 		{
 			Column column = table.Columns.Find(delegate(Column c) { return string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase); });
