@@ -29,6 +29,9 @@ namespace Selvoro.System.Collections
 			}
 		}
 
-		public override int GetHashCode() => base.GetHashCode();
+		/// <summary>
+		/// The count alone, the one thing that Equals requires of both sides.
+		/// </summary>
+		public override int GetHashCode() => Count;
 	}
 }

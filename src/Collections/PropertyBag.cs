@@ -98,11 +98,13 @@ namespace Selvoro.System.Collections
 		}
 
 		/// <summary>
-		/// Existing names are overwritten even when sealed; only new names are refused. The
-		/// read-only flag is not checked here.
+		/// Existing names are overwritten even when sealed; only new names are refused. A
+		/// read-only bag refuses the copy.
 		/// </summary>
 		public void CopyFrom(PropertyBag other)
 		{
+			if(this.IsReadOnly)
+				throw new InvalidOperationException("Properties cannot be altered in a read-only property bag");
 			foreach(DictionaryEntry de in other)
 			{
 				if(!InnerHashtable.Contains(de.Key))
@@ -117,8 +119,8 @@ namespace Selvoro.System.Collections
 		#region equals()/GetHashCode()
 
 		/// <summary>
-		/// Only this bag's keys are checked, so extra keys on the other bag are ignored, and a null
-		/// value on either side counts as unequal even when both are null.
+		/// Both bags must hold the same names, and the values under each name must be equal; two
+		/// nulls are equal.
 		/// </summary>
 		public override bool Equals(object obj)
 		{
@@ -128,17 +130,25 @@ namespace Selvoro.System.Collections
 			{
 				PropertyBag other = (PropertyBag)obj;
 
+				if(other.InnerHashtable.Count != InnerHashtable.Count)
+					return false;
 				foreach(DictionaryEntry de in InnerHashtable)
-					if(de.Value == null || other.InnerHashtable[de.Key] == null || !de.Value.Equals(other.InnerHashtable[de.Key]))
+					if(!other.InnerHashtable.Contains(de.Key) || !Object.Equals(de.Value, other.InnerHashtable[de.Key]))
 						return false;
 
 				return true;
 			}
 		}
 
+		/// <summary>
+		/// Made from the names alone, so bags that Equals matches hash alike.
+		/// </summary>
 		public override int GetHashCode()
 		{
-			return InnerHashtable.GetHashCode();
+			int hash = 0;
+			foreach(object key in InnerHashtable.Keys)
+				hash ^= key.GetHashCode();
+			return hash;
 		}
 
 	

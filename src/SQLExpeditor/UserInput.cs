@@ -783,6 +783,16 @@ namespace SQLExpeditor
 					}
 				}			
 			}
+			if(page.Equals(this.SettingsWizardPage))
+			{
+				// Finish reads the timeout as a number, so anything else keeps the wizard here.
+				int queryTimeout;
+				if(!int.TryParse(this.QueryTimeoutTextBox.Text,out queryTimeout))
+				{
+					MessageBox.Show("The query timeout has to be a whole number of seconds",Application.ProductName,MessageBoxButtons.OK,MessageBoxIcon.Error);
+					e.Step = 0;
+				}
+			}
 		}
 		/// <summary>
 		/// Mirrors the forward skip: going back from the schema database page jumps over the
@@ -799,7 +809,8 @@ namespace SQLExpeditor
 		/// Settings are saved before the form is hidden, while the controls still hold the user's
 		/// choices; DatabaseList and the other values are still read from the form's controls after
 		/// Hide. The form is hidden rather than closed, since under mono closing the main form ends
-		/// the program before the closing message shows; Application.Exit closes it at the end.
+		/// the program before the closing message shows; Application.Exit closes it at the end. A
+		/// database whose upgrade fails is named with the error, and the others are still upgraded.
 		/// </summary>
 		private void wizardForm1_Finish(object sender, UtilityLibrary.Wizards.WizardForm.EventNextArgs e)
 		{
@@ -807,15 +818,23 @@ namespace SQLExpeditor
 				this.SaveSettings();
 			this.Hide();
 			foreach(string userDatabase in this.DatabaseList)
-				this.UpdateDatabase(this.ServerName,this.NewSchemaDatabaseName,userDatabase,Convert.ToInt32(this.QueryTimeoutTextBox.Text),this.DropOldObjectsCheckBox.Checked);
+			{
+				try
+				{
+					this.UpdateDatabase(this.ServerName,this.WindowsAuthentication,this.LoginName,this.Password,this.NewSchemaDatabaseName,userDatabase,Convert.ToInt32(this.QueryTimeoutTextBox.Text),this.DropOldObjectsCheckBox.Checked);
+				}
+				catch (Exception ex)
+				{
+					MessageBox.Show(userDatabase + ": " + ex.Message,Application.ProductName,MessageBoxButtons.OK,MessageBoxIcon.Error);
+				}
+			}
 			MessageBox.Show("Upgrade(s) are completed","SQL Expeditor",MessageBoxButtons.OK,MessageBoxIcon.Information);
 			Application.Exit();
 		}
 		/// <summary>
-		/// Both connections use Windows authentication whatever login the user chose in the wizard;
-		/// the SQL login and password are used only for listing databases.
+		/// Both connections sign in as the user chose in the wizard, as the database lists do.
 		/// </summary>
-		private void UpdateDatabase(string server, string newDb, string userDb, int queryTimeout, bool dropOldObjects)
+		private void UpdateDatabase(string server, bool windowsAuthentication, string loginName, string password, string newDb, string userDb, int queryTimeout, bool dropOldObjects)
 		{
 			// Refresh Newly Released Database Design
 			// Refresh Existing User Database Design
@@ -824,8 +843,15 @@ namespace SQLExpeditor
 			Console.WriteLine();
 			Console.WriteLine("Updating database design of {0}",userDb);
 			Console.WriteLine("------------------------");
-			Selvoro.System.Database.Design.SQL.SqlDatabaseDesign New	= new Selvoro.System.Database.Design.SQL.SqlDatabaseDesign(string.Format("SERVER={0};DATABASE={1};Trusted_Connection=Yes",server,newDb));
-			Selvoro.System.Database.Design.SQL.SqlDatabaseDesign User  = new Selvoro.System.Database.Design.SQL.SqlDatabaseDesign(string.Format("SERVER={0};DATABASE={1};Trusted_Connection=Yes",server,userDb));
+			System.Data.SqlClient.SqlConnectionStringBuilder builder = new System.Data.SqlClient.SqlConnectionStringBuilder();
+			builder.DataSource			= server;
+			builder.IntegratedSecurity	= windowsAuthentication;
+			builder.UserID				= loginName;
+			builder.Password			= password;
+			builder.InitialCatalog		= newDb;
+			Selvoro.System.Database.Design.SQL.SqlDatabaseDesign New	= new Selvoro.System.Database.Design.SQL.SqlDatabaseDesign(builder.ConnectionString);
+			builder.InitialCatalog		= userDb;
+			Selvoro.System.Database.Design.SQL.SqlDatabaseDesign User  = new Selvoro.System.Database.Design.SQL.SqlDatabaseDesign(builder.ConnectionString);
 			User.QueryTimeout = queryTimeout;
 			User.DropOldObjects = dropOldObjects;
 			// Brings the user database's structure in line with the reference; with dropOldObjects

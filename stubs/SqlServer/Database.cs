@@ -49,6 +49,9 @@ namespace SqlServerStandIn
 				return null;
 			if(s.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
 				return this.Query(s);
+			// A statement run with a variable set to a new GUID, as an application role's password.
+			if((m = Match(s, @"^DECLARE\s+(@\w+)\s+sysname\s+SET\s+\1\s*=\s*CONVERT\s*\(\s*sysname\s*,\s*NEWID\s*\(\s*\)\s*\)\s+(.*)$")).Success)
+				return this.Execute(m.Groups[2].Value, settings);
 			if(Regex.IsMatch(s, @"^Declare\s+@strViewName\b.*\bsp_refreshview\b", RegexOptions.IgnoreCase | RegexOptions.Singleline))
 				return null;
 			if((m = Match(s, @"^SET\s+(QUOTED_IDENTIFIER|ANSI_NULLS)\s+(ON|OFF)$")).Success)
@@ -65,7 +68,7 @@ namespace SqlServerStandIn
 				this.Drop(this.Find(Unquote(m.Groups[2].Value), Kinds(m.Groups[1].Value)));
 			else if((m = Match(s, @"^(CREATE|ALTER)\s+(VIEW|PROCEDURE|PROC|FUNCTION|TRIGGER|RULE)\s+" + Id + @"\s*(.*)$")).Success)
 				this.CreateModule(m, s, settings);
-			else if((m = Match(s, @"^(GRANT|DENY|REVOKE)\s+(SELECT|INSERT|UPDATE|DELETE|EXECUTE|REFERENCES)\s+ON\s+" + Id + @"\s+TO\s+" + Id + @"(\s+WITH\s+GRANT\s+OPTION)?$")).Success)
+			else if((m = Match(s, @"^(GRANT|DENY|REVOKE)\s+(SELECT|INSERT|UPDATE|DELETE|EXECUTE|REFERENCES)\s+ON\s+" + Id + @"\s+TO\s+" + Id + @"(\s+WITH\s+GRANT\s+OPTION)?(\s+CASCADE)?$")).Success)
 				this.Protect(m);
 			else if((m = Match(s, @"^(?:EXEC(?:UTE)?\s+)?(sp_\w+)\s*(.*)$")).Success)
 				this.Procedure(m.Groups[1].Value.ToLower(), m.Groups[2].Value);
@@ -275,6 +278,8 @@ namespace SqlServerStandIn
 			column.Name = Unquote(m.Groups[1].Value);
 			this.SetType(column, m.Groups[2].Value, m.Groups[3].Value, m.Groups[4].Value);
 			string rest = m.Groups[5].Value;
+			if(Match(rest, @"CONSTRAINT\s+\[\]").Success)
+				throw new DatabaseException(1038, "An object or column name is missing or empty.");
 			Match d = Match(rest, @"(?:CONSTRAINT\s+" + Id + @"\s+)?DEFAULT\s+");
 			if(d.Success)
 			{
@@ -518,9 +523,16 @@ namespace SqlServerStandIn
 			string account = Unquote(m.Groups[4].Value);
 			if(!this.roles.ContainsKey(account))
 				throw new DatabaseException(15151, "Cannot find the user '{0}', because it does not exist or you do not have permission.", account);
-			this.permissions.RemoveAll(delegate(object[] p) { return (string)p[1] == action && (string)p[2] == target.Name && string.Equals((string)p[3], account, StringComparison.OrdinalIgnoreCase); });
+			Predicate<object[]> same = delegate(object[] p) { return (string)p[1] == action && (string)p[2] == target.Name && string.Equals((string)p[3], account, StringComparison.OrdinalIgnoreCase); };
+			// A permission given WITH GRANT OPTION keeps it through a plain GRANT, and is revoked
+			// only with CASCADE.
+			object[] held = this.permissions.Find(same);
+			bool grantable = held != null && (int)held[0] == 204;
+			if(statement == "REVOKE" && grantable && !m.Groups[6].Success)
+				throw new DatabaseException(4611, "To revoke or deny grantable privileges, specify the CASCADE option.");
+			this.permissions.RemoveAll(same);
 			if(statement != "REVOKE")
-				this.permissions.Add(new object[] {statement == "DENY" ? 206 : m.Groups[5].Success ? 204 : 205, action, target.Name, this.RoleName(account)});
+				this.permissions.Add(new object[] {statement == "DENY" ? 206 : m.Groups[5].Success || grantable ? 204 : 205, action, target.Name, this.RoleName(account)});
 		}
 		private string RoleName(string name)
 		{

@@ -1,4 +1,5 @@
 using System;
+using Selvoro.System.Collections;
 using Selvoro.System.Database.Design.SQL;
 using Xunit;
 
@@ -14,6 +15,17 @@ namespace SQLExpeditor.Tests
 			columns.Add(new SqlIndexColumn("[Created]", true));
 			Assert.Equal("[Id], [Created] DESC", columns.GetColumnsList(true));
 			Assert.Equal("[Id], [Created]", columns.GetColumnsList(false));
+		}
+		[Fact]
+		public void NullColumnsAreEqualAndBagsCompareEveryName()
+		{
+			SqlColumn none = null;
+			Assert.True(none == null);
+			Assert.False(none != null);
+			PropertyBag bag = new PropertyBag();
+			bag.AddProperty("Collation");
+			Assert.True(bag.Equals(bag));
+			Assert.False(bag.Equals(new PropertyBag(new string[] {"Collation", "Name"}, new object[] {null, "Id"})));
 		}
 		[Fact]
 		public void CancelInChangingEventStopsTheWrite()

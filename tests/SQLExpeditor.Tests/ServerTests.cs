@@ -141,6 +141,49 @@ namespace SQLExpeditor.Tests
 			}
 			WizardDriver.ClearSettings();
 		}
+		/// <summary>
+		/// With Windows sign-in unavailable, on a SQL login: a timeout that is no number keeps the
+		/// wizard on the settings page, and on Finish a database that fails is named and the next
+		/// is still upgraded.
+		/// </summary>
+		[Fact]
+		public void FinishSignsInAsChosenAndGoesOnPastAFailedDatabase()
+		{
+			WizardDriver.ClearSettings();
+			string userFile = Environment.GetEnvironmentVariable("NTLM_USER_FILE");
+			using(StandIn server = UpgradeTests.StartWithDesigns())
+			{
+				Environment.SetEnvironmentVariable("NTLM_USER_FILE", "/nonexistent");
+				try
+				{
+					using(WizardDriver driver = new WizardDriver())
+					{
+						ConnectTo(driver, server.Server, false);
+						CheckedListBox list = driver.Control<CheckedListBox>("DatabaseListCheckedListBox");
+						list.SetItemChecked(list.Items.IndexOf("Cycle"), true);
+						list.SetItemChecked(list.Items.IndexOf("OlderUser"), true);
+						driver.Press("nextButton");
+						driver.Form.NewSchemaDatabaseName = "NewerReference";
+						driver.Press("nextButton");
+						driver.Control<TextBox>("QueryTimeoutTextBox").Text = "";
+						driver.Press("nextButton");
+						Assert.Same(driver.Control<object>("SettingsWizardPage"), driver.Page);
+						driver.Control<TextBox>("QueryTimeoutTextBox").Text = "60";
+						driver.Press("nextButton");
+						driver.Press("nextButton");
+						Assert.Equal(3, driver.Messages.Count);
+						Assert.StartsWith("Cycle: ", driver.Messages[1]);
+						Assert.Equal("Upgrade(s) are completed", driver.Messages[2]);
+					}
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("NTLM_USER_FILE", userFile);
+				}
+				UpgradeTests.AssertSameDesign(server, "OlderUser", "NewerReference");
+			}
+			WizardDriver.ClearSettings();
+		}
 		[Fact]
 		public void FinishSavesSettingsOnlyWhenTicked()
 		{

@@ -19,7 +19,7 @@ namespace SQLExpeditor.Tests
 		/// Each design loaded as a user database and as a reference, and a database of two views
 		/// that name each other.
 		/// </summary>
-		private static StandIn StartWithDesigns()
+		internal static StandIn StartWithDesigns()
 		{
 			string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Upgrade");
 			Directory.CreateDirectory(folder);
@@ -33,7 +33,7 @@ namespace SQLExpeditor.Tests
 		{
 			using(WizardDriver driver = new WizardDriver())
 			{
-				typeof(UserInput).GetMethod("UpdateDatabase", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(driver.Form, new object[] {server.Server, reference, user, 300, dropOldObjects});
+				typeof(UserInput).GetMethod("UpdateDatabase", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(driver.Form, new object[] {server.Server, true, "", "", reference, user, 300, dropOldObjects});
 				Assert.Empty(driver.Messages);
 			}
 		}
@@ -122,6 +122,42 @@ namespace SQLExpeditor.Tests
 				reference.Objects["R.NoteRule"].CreateInDatabase(user);
 				user.ClearCache();
 				Assert.Equal(new object[] {"NoteRule", "Orders.Note"}, user.SysRuleBindings.Rows.Find(new object[] {"NoteRule", "Orders.Note"}).ItemArray);
+			}
+		}
+		[Fact]
+		public void ColumnDefaultsAreDroppedOnceAndAddedWithoutANameAndTablesClone()
+		{
+			using(StandIn server = StartWithDesigns())
+			{
+				SqlDatabaseDesign user = new SqlDatabaseDesign(server.ConnectionString("NewerUser"));
+				SqlTable customers = (SqlTable)user.Objects["U.Customers"];
+				Assert.True(customers.Equals(customers.Clone()));
+				customers.Columns["Created"].DefaultText = "";
+				customers.Columns["Created"].SaveToDatabase();
+				customers.Columns["Created"].SaveToDatabase();
+				SqlColumn flag = new SqlColumn();
+				flag.Name = "Flag";
+				flag.DataType = "int";
+				flag.IsNullable = true;
+				flag.DefaultText = "0";
+				flag.Table = customers;
+				flag.CreateInDatabase(user);
+				customers = (SqlTable)new SqlDatabaseDesign(server.ConnectionString("NewerUser")).Objects["U.Customers"];
+				Assert.Equal("", customers.Columns["Created"].DefaultName);
+				Assert.Equal("(0)", customers.Columns["Flag"].DefaultText);
+			}
+		}
+		[Fact]
+		public void PropertiesAreReadAgainAfterAFailedLoad()
+		{
+			using(StandIn server = StartWithDesigns())
+			{
+				SqlDatabaseDesign user = new SqlDatabaseDesign(server.ConnectionString("OlderUser"));
+				SqlRole auditors = new SqlRole(user, "Auditors");
+				Assert.Throws<ArgumentOutOfRangeException>(() => auditors.IsAppRole);
+				new SqlDatabaseDesign(server.ConnectionString("NewerReference")).Objects["RO.Auditors"].CreateInDatabase(user);
+				user.ClearCache();
+				Assert.True(auditors.IsAppRole);
 			}
 		}
 		[Fact]

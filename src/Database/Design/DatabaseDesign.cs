@@ -61,8 +61,7 @@ namespace Selvoro.System.Database.Design
 
 		}
 		/// <summary>
-		/// Only forgets the object in the caches; nothing is sent to the database. The name goes
-		/// into a DataTable filter unescaped, so a quote in it breaks the expression.
+		/// Only forgets the object in the caches; nothing is sent to the database.
 		/// </summary>
 		public void RemoveObject(string objName)
 		{
@@ -71,7 +70,7 @@ namespace Selvoro.System.Database.Design
 			// remove all references to the object
 
 			DataRow[] rows = this.Dependancies.Select(
-				String.Format("Object_Name='{0}' OR Dependant_Object_Name='{0}'", objName));
+				String.Format("Object_Name='{0}' OR Dependant_Object_Name='{0}'", objName.Replace("'", "''")));
 			
 			foreach(DataRow row in rows)
 				row.Delete();
@@ -188,10 +187,12 @@ namespace Selvoro.System.Database.Design
 				// since the properties are no longer valid
 				if(doAnotherLoop)
 				{
-					// Cached objects hold loaded properties that no longer match the database
-					// after changes.
+					// Cached objects hold loaded properties, and the dependency table their
+					// dependencies, that no longer match the database after changes.
 					this._objects = null;
 					newSchema._objects = null;
+					this._dependancies = null;
+					newSchema._dependancies = null;
 				}
 				OnUpdateSchemaCompleted(newSchema);
 
@@ -226,7 +227,7 @@ namespace Selvoro.System.Database.Design
 		public string[] DependantObjects(string qualifiedObjectName)
 		{
 			DataRow[] rows = this.Dependancies.Select(
-				String.Format("Object_Name='{0}'", qualifiedObjectName));
+				String.Format("Object_Name='{0}'", qualifiedObjectName.Replace("'", "''")));
 			if(rows.Length == 0)
 				return new string[0];
 
@@ -245,7 +246,7 @@ namespace Selvoro.System.Database.Design
 		public string[] DependsOnObjects(string qualifiedObjectName)
 		{
 			DataRow[] rows = this.Dependancies.Select(
-				String.Format("Dependant_Object_Name='{0}'", qualifiedObjectName));
+				String.Format("Dependant_Object_Name='{0}'", qualifiedObjectName.Replace("'", "''")));
 			if(rows.Length == 0)
 				return new string[0];
 
@@ -427,8 +428,15 @@ namespace Selvoro.System.Database.Design
 			{
 				this._loaded = false;
 				this._loading = true;
-				this.Load();
-				this._loading = false;
+				// A failed load still ends loading, so the next read tries again.
+				try
+				{
+					this.Load();
+				}
+				finally
+				{
+					this._loading = false;
+				}
 				this._loaded = true;
 			}
 			else

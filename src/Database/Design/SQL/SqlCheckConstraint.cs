@@ -33,7 +33,7 @@ namespace Selvoro.System.Database.Design.SQL
 		
 			// Table and constraint names are wrapped in brackets, but the clause text goes into
 			// the statement unchanged.
-			destDb.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] ADD CONSTRAINT [{1}] CHECK {2};", TableName, Name, Clause)});
+			destDb.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] ADD CONSTRAINT [{1}] CHECK {2};", EscapeIdentifier(TableName), EscapeIdentifier(Name), Clause)});
 		}
 		public override string TypeName
 		{

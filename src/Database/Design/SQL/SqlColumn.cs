@@ -153,7 +153,7 @@ namespace Selvoro.System.Database.Design.SQL
 			// Every part is always formatted, so an empty collation, default or identity leaves
 			// extra spaces, which SQL accepts.
 			return string.Format("[{0}] {1} {2} {3} {4} {5} {6}", 
-				Name, 
+				Name.Replace("]", "]]"), 
 				GetTypeScript(),
 				GetCollationScript(),
 				GetDefaultScript(false),				
@@ -174,7 +174,8 @@ namespace Selvoro.System.Database.Design.SQL
 			if (DefaultText == "") return "";
 			// WITH VALUES is added only when a column is created, so existing rows get the default
 			// when a nullable column is added.
-			return "CONSTRAINT [" + DefaultName + "] DEFAULT (" + DefaultText + ")" + (withValues ? " WITH VALUES" : "");
+			// A default with no name is left to the server to name.
+			return (DefaultName == "" ? "" : "CONSTRAINT [" + DefaultName.Replace("]", "]]") + "] ") + "DEFAULT (" + DefaultText + ")" + (withValues ? " WITH VALUES" : "");
 		}
 		private string GetCollationScript()
 		{
@@ -216,7 +217,7 @@ namespace Selvoro.System.Database.Design.SQL
 		public void UpdateTo(SqlColumn other)
 		{
 			Debug.WriteLine("SqlColumn.UpdateTo: Start");
-			_properties.CopyFrom (other.Properties);
+			Properties.CopyFrom (other.Properties);
 			SaveToDatabase();
 			Debug.WriteLine("SqlColumn.UpdateTo: End");
 
@@ -235,14 +236,16 @@ namespace Selvoro.System.Database.Design.SQL
 
 				if (_wasDefaultName != "")
 				{
-					sql = string.Format("ALTER TABLE [{0}] DROP CONSTRAINT [{1}];", TableName, _wasDefaultName);
+					sql = string.Format("ALTER TABLE [{0}] DROP CONSTRAINT [{1}];", TableName.Replace("]", "]]"), _wasDefaultName.Replace("]", "]]"));
 					Table.DB.ExecuteNonQuery(new string[]{sql});
+					// The dropped default is forgotten, so a later save does not drop it again.
+					_wasDefaultName = "";
 				}
 
 
 				
 				sql = string.Format("ALTER TABLE [{0}] ALTER COLUMN [{1}] {2} {3} {4}", 
-					TableName, Name, GetTypeScript(),GetCollationScript(),IsNullable ? "NULL" : "NOT NULL");
+					TableName.Replace("]", "]]"), Name.Replace("]", "]]"), GetTypeScript(),GetCollationScript(),IsNullable ? "NULL" : "NOT NULL");
 
 				Table.DB.ExecuteNonQuery(new string[]{sql});
 
@@ -250,12 +253,12 @@ namespace Selvoro.System.Database.Design.SQL
 				
 				if (IsRowGuid && !_wasRowGuid)
 				{
-					Table.DB.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] ALTER COLUMN [{1}] ADD ROWGUIDCOL", TableName, Name)});
+					Table.DB.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] ALTER COLUMN [{1}] ADD ROWGUIDCOL", TableName.Replace("]", "]]"), Name.Replace("]", "]]"))});
 				}
 
 				if (!IsRowGuid && _wasRowGuid) 
 				{
-					Table.DB.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] ALTER COLUMN [{1}] DROP ROWGUIDCOL", TableName, Name)});
+					Table.DB.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] ALTER COLUMN [{1}] DROP ROWGUIDCOL", TableName.Replace("]", "]]"), Name.Replace("]", "]]"))});
 				}
 				
 				// Remembers the ROWGUIDCOL state just applied, so a second save does not issue the
@@ -268,7 +271,7 @@ namespace Selvoro.System.Database.Design.SQL
 					// A default with no name gets a generated one, for example "DF_" followed by a
 					// new GUID, so the later drop can name it.
 					if(DefaultName == "") DefaultName = "DF_" + Guid.NewGuid().ToString();
-					sql = string.Format("ALTER TABLE [{0}] ADD CONSTRAINT [{1}] DEFAULT {2} FOR [{3}]", TableName, DefaultName, DefaultText, Name);
+					sql = string.Format("ALTER TABLE [{0}] ADD CONSTRAINT [{1}] DEFAULT {2} FOR [{3}]", TableName.Replace("]", "]]"), DefaultName.Replace("]", "]]"), DefaultText, Name.Replace("]", "]]"));
 					Table.DB.ExecuteNonQuery(new string[]{sql});
 					// Records the name now in use so the next save drops this constraint and not
 					// the one it replaced.
@@ -282,8 +285,8 @@ namespace Selvoro.System.Database.Design.SQL
 		{
 
 			Dest.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] ADD [{1}] {2} {3} {4} {5} {6} {7};",
-            Table.Name,
-			Name,
+            Table.Name.Replace("]", "]]"),
+			Name.Replace("]", "]]"),
 			GetTypeScript(),
 			GetCollationScript(),
 			GetDefaultScript(true),
@@ -299,8 +302,8 @@ namespace Selvoro.System.Database.Design.SQL
 		public void DeleteFromDatabase()
 		{
 			if (_wasDefaultName != "")
-				Table.DB.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] DROP CONSTRAINT [{1}];", TableName, _wasDefaultName)});
-			Table.DB.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] DROP COLUMN [{1}];", TableName, Name)});
+				Table.DB.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] DROP CONSTRAINT [{1}];", TableName.Replace("]", "]]"), _wasDefaultName.Replace("]", "]]"))});
+			Table.DB.ExecuteNonQuery(new string[]{string.Format("ALTER TABLE [{0}] DROP COLUMN [{1}];", TableName.Replace("]", "]]"), Name.Replace("]", "]]"))});
 
 		}
 		#endregion
@@ -325,16 +328,15 @@ namespace Selvoro.System.Database.Design.SQL
 		public static bool operator == (SqlColumn a, SqlColumn b)
 		{
 
-			// A null on either side compares unequal, so even two nulls are neither equal nor,
-			// through !=, the same.
-			if ((object)a == null || (object)b == null) return false;
+			// A null on either side equals only another null.
+			if ((object)a == null || (object)b == null) return (object)a == (object)b;
 			return a.Equals(b);
 
 
 		}
 		public static bool operator != (SqlColumn a, SqlColumn b)
 		{
-			if ((object)a == null || (object)b == null) return true;
+			if ((object)a == null || (object)b == null) return (object)a != (object)b;
 			return !a.Equals(b);
 		}
 		public override string ToString()

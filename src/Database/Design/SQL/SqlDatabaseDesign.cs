@@ -387,6 +387,8 @@ namespace Selvoro.System.Database.Design.SQL{
 
 		public DataTable SysConstraints{
 			get{
+				// Only the first comment row is joined, so an object whose definition spans several rows
+				// still gives one row for its name.
 				if(_sysConstraints == null){
 					_sysConstraints = LoadDataSet(
 						@"
@@ -399,6 +401,7 @@ namespace Selvoro.System.Database.Design.SQL{
 							ON po.id = o.parent_obj
 							LEFT JOIN syscomments AS cm
 							ON cm.id = o.id
+							AND cm.colid = 1
 						WHERE	
 							Objectproperty(po.id,'IsMSShipped')=0
 						", "Name");
@@ -730,7 +733,7 @@ namespace Selvoro.System.Database.Design.SQL{
 
 		// Load and cache a data set.
 		public void FillCacheTable(string dataTableName, string query, params string[] primaryKey){
-			Debug.WriteLine("SqlDatabaseDesign.FillCacheTable({0}): Start", dataTableName);
+			Debug.WriteLine(string.Format("SqlDatabaseDesign.FillCacheTable({0}): Start", dataTableName));
 
 			SqlDataAdapter adapter = new SqlDataAdapter(query, Connection);
 			// Fill merges into a table that already exists under this name instead of replacing
@@ -745,7 +748,7 @@ namespace Selvoro.System.Database.Design.SQL{
 				
 				Cache.Tables[dataTableName].PrimaryKey = keys;
 			}
-			Debug.WriteLine("SqlDatabaseDesign.FillCacheTable({0}): End", dataTableName);
+			Debug.WriteLine(string.Format("SqlDatabaseDesign.FillCacheTable({0}): End", dataTableName));
 		}
 
 		#endregion
@@ -769,116 +772,120 @@ namespace Selvoro.System.Database.Design.SQL{
 			if(Connection.State != ConnectionState.Open)
 				Connection.Open();
 
-			// update the database schema
-			base.UpdateSchemaTo(newSchema);
+			// The connection is closed however the update ends, Abort included.
+			try{
+				// update the database schema
+				base.UpdateSchemaTo(newSchema);
 
-			RefreshViews();
-
-			// Retry statements that were previously unsuccessful
-			ArrayList currentCommands = _failedStatements;
-			ArrayList nextCommands = new ArrayList();
-			// When nothing failed during the schema update, the retry passes are skipped entirely.
-			bool retrying = (currentCommands.Count > 0);
-			
-			// retry statements
-			while(retrying){
-				foreach(string[] commands in currentCommands){
-					try{
-						ExecuteSql(commands);
-					}
-					catch{
-						nextCommands.Add(commands);
-					}
-				}
-				
-				// A pass that fixes nothing ends the loop, so it always terminates. Whatever still
-				// fails goes on to the abort/retry/ignore prompt below.
-				retrying = (nextCommands.Count > 0 && nextCommands.Count != currentCommands.Count);
-				currentCommands = nextCommands;
-				nextCommands = new ArrayList();
 				RefreshViews();
-			}
-			// give user the opportunity to correct failed statements
-			foreach(string[] commands in currentCommands){
-				bool successful = false;
-				while(!successful){
-					try{
-						ExecuteSql(commands);
-						successful = true;
+
+				// Retry statements that were previously unsuccessful
+				ArrayList currentCommands = _failedStatements;
+				ArrayList nextCommands = new ArrayList();
+				// When nothing failed during the schema update, the retry passes are skipped entirely.
+				bool retrying = (currentCommands.Count > 0);
+			
+				// retry statements
+				while(retrying){
+					foreach(string[] commands in currentCommands){
+						try{
+							ExecuteSql(commands);
+						}
+						catch{
+							nextCommands.Add(commands);
+						}
 					}
-					catch(Exception e){
-						DialogResult result = MessageBox.Show(e.Message, "SQL Expeditor", MessageBoxButtons.AbortRetryIgnore);
-						if(result == DialogResult.Abort){
-							// Abort rethrows, so the cleanup and Connection.Close at the end of
-							// this method do not run.
-							throw e;
-						}
-						if(result == DialogResult.Retry){
-							successful = false;
-						}
-						if(result == DialogResult.Ignore){
+				
+					// A pass that fixes nothing ends the loop, so it always terminates. Whatever still
+					// fails goes on to the abort/retry/ignore prompt below.
+					retrying = (nextCommands.Count > 0 && nextCommands.Count != currentCommands.Count);
+					currentCommands = nextCommands;
+					nextCommands = new ArrayList();
+					RefreshViews();
+				}
+				// give user the opportunity to correct failed statements
+				foreach(string[] commands in currentCommands){
+					bool successful = false;
+					while(!successful){
+						try{
+							ExecuteSql(commands);
 							successful = true;
 						}
+						catch(Exception e){
+							DialogResult result = MessageBox.Show(e.Message, "SQL Expeditor", MessageBoxButtons.AbortRetryIgnore);
+							if(result == DialogResult.Abort){
+								// Abort rethrows; finally still closes the connection.
+								throw e;
+							}
+							if(result == DialogResult.Retry){
+								successful = false;
+							}
+							if(result == DialogResult.Ignore){
+								successful = true;
+							}
+						}
 					}
 				}
-			}
 
-			Console.WriteLine("Applying permissions...");
-			DatabaseDesignObjects dbPermissions = new DatabaseDesignObjects();
-			SqlPermission.ReadAllObjects(this, dbPermissions);
-			// The cast requires the reference design to be an SqlDatabaseDesign as well.
-			SqlDatabaseDesign targetDB = (SqlDatabaseDesign)newSchema;
-			DatabaseDesignObjects targetPermissions = new DatabaseDesignObjects();
-			SqlPermission.ReadAllObjects(targetDB, targetPermissions);
-			StringCollection removePermissions = new StringCollection();
-			foreach(SqlPermission dropPermission in dbPermissions.Values)
-				if(!targetPermissions.Contains(dropPermission.QualifiedName))
-					removePermissions.Add(dropPermission.QualifiedName);
-			foreach(string permissionToRemove in removePermissions){
-				// A permission is dropped only when the reference schema still holds its object,
-				// looked up by its qualified name. It is removed from the list in every case, so
-				// the loop below never compares against it.
-				SqlPermission oldPermission = (SqlPermission)dbPermissions[permissionToRemove];
-				if(newSchema.Objects.Contains(oldPermission.Properties["ObjectXType"] + "." + oldPermission.ObjectName))
-					oldPermission.DeleteFromDatabase();
+				Console.WriteLine("Applying permissions...");
+				DatabaseDesignObjects dbPermissions = new DatabaseDesignObjects();
+				SqlPermission.ReadAllObjects(this, dbPermissions);
+				// The cast requires the reference design to be an SqlDatabaseDesign as well.
+				SqlDatabaseDesign targetDB = (SqlDatabaseDesign)newSchema;
+				DatabaseDesignObjects targetPermissions = new DatabaseDesignObjects();
+				SqlPermission.ReadAllObjects(targetDB, targetPermissions);
+				StringCollection removePermissions = new StringCollection();
+				foreach(SqlPermission dropPermission in dbPermissions.Values)
+					if(!targetPermissions.Contains(dropPermission.QualifiedName))
+						removePermissions.Add(dropPermission.QualifiedName);
+				foreach(string permissionToRemove in removePermissions){
+					// A permission is dropped only when the reference schema still holds its object,
+					// looked up by its qualified name. It is removed from the list in every case, so
+					// the loop below never compares against it.
+					SqlPermission oldPermission = (SqlPermission)dbPermissions[permissionToRemove];
+					if(newSchema.Objects.Contains(oldPermission.Properties["ObjectXType"] + "." + oldPermission.ObjectName))
+						oldPermission.DeleteFromDatabase();
 
-				dbPermissions.Remove(permissionToRemove);
-			}
-			foreach(SqlPermission newPermission in targetPermissions.Values){
-				bool createError = true;
+					dbPermissions.Remove(permissionToRemove);
+				}
+				foreach(SqlPermission newPermission in targetPermissions.Values){
+					bool createError = true;
 				
-				while(createError){
-					try{
-						// Existing permissions are changed only when they differ; missing ones are
-						// created. Errors use the same abort/retry/ignore prompt as failed
-						// statements.
-						if(dbPermissions.Contains(newPermission.QualifiedName)){
-							SqlPermission permission = (SqlPermission)dbPermissions[newPermission.QualifiedName];
-							if(!permission.Equals(newPermission))
-								permission.UpdateTo(newPermission);
-						}
-						else
-							CreateNewObject(newPermission);
+					while(createError){
+						try{
+							// Existing permissions are changed only when they differ; missing ones are
+							// created. Errors use the same abort/retry/ignore prompt as failed
+							// statements.
+							if(dbPermissions.Contains(newPermission.QualifiedName)){
+								SqlPermission permission = (SqlPermission)dbPermissions[newPermission.QualifiedName];
+								if(!permission.Equals(newPermission))
+									permission.UpdateTo(newPermission);
+							}
+							else
+								CreateNewObject(newPermission);
 						
-						createError = false;
-					}
-					catch(Exception e){
-						DialogResult result = MessageBox.Show(e.Message, "SQL Expeditor", MessageBoxButtons.AbortRetryIgnore);
-						if(result == DialogResult.Abort){
-							throw e;
-						}
-						if(result == DialogResult.Retry){
-							createError = true;
-						}
-						if(result == DialogResult.Ignore){
 							createError = false;
 						}
+						catch(Exception e){
+							DialogResult result = MessageBox.Show(e.Message, "SQL Expeditor", MessageBoxButtons.AbortRetryIgnore);
+							if(result == DialogResult.Abort){
+								throw e;
+							}
+							if(result == DialogResult.Retry){
+								createError = true;
+							}
+							if(result == DialogResult.Ignore){
+								createError = false;
+							}
+						}
 					}
 				}
 			}
-			_viewsForRefresh = null;
-			_failedStatements = null;
-			Connection.Close();
+			finally{
+				_viewsForRefresh = null;
+				_failedStatements = null;
+				Connection.Close();
+			}
 		}
 
 		/// <summary>

@@ -103,7 +103,7 @@ namespace Selvoro.System.Database.Design.SQL
 													(OnUpdate == CascadeAction.NoAction ? ""  : "ON UPDATE CASCADE ") +
 													(!NotForReplication ? "" : "NOT FOR REPLICATION ") +
 													";", 
-													TableName, Name, Columns.GetColumnsList(true), ReferencedTableName, ReferencedColumns.GetColumnsList(true))});
+													EscapeIdentifier(TableName), EscapeIdentifier(Name), Columns.GetColumnsList(true), EscapeIdentifier(ReferencedTableName), ReferencedColumns.GetColumnsList(true))});
 		}
 
 		#endregion

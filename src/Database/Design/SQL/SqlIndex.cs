@@ -46,9 +46,9 @@ namespace Selvoro.System.Database.Design.SQL
 			IsPadIndex = ((int)r["Is_Pad_Index"]!=0);
 			FillFactor = (int)r["Fill_Factor"];
 			IgnoreDupKey = ((int)r["Ignore_Dup_Key"]!=0);
-			// Names are wrapped in brackets here, and a Column_Order of "DESC" marks the column as
-			// descending.
-			foreach (DataRow col in c) Columns.Add(new SqlIndexColumn("[" + col["Column_Name"] + "]", (string)col["Column_Order"]=="DESC"));
+			// Names are wrapped in brackets here, "]" doubled, and a Column_Order of "DESC" marks
+			// the column as descending.
+			foreach (DataRow col in c) Columns.Add(new SqlIndexColumn("[" + EscapeIdentifier((string)col["Column_Name"]) + "]", (string)col["Column_Order"]=="DESC"));
 		}
 
 		public string IndexName
@@ -97,14 +97,14 @@ namespace Selvoro.System.Database.Design.SQL
 		{
 			SqlDatabaseDesign destDb = ConvertToSqlDb(db, "SqlIndex.CreateInDatabase");
 
-			destDb.ExecuteNonQuery(new string[]{string.Format("CREATE {0}{1}INDEX [{2}] ON [{3}] ( {4} ) {5}", GetUniqueScript(), GetClusteredScript(), IndexName, TableName, Columns.GetColumnsList(true), GetWithOptionsScript())});
+			destDb.ExecuteNonQuery(new string[]{string.Format("CREATE {0}{1}INDEX [{2}] ON [{3}] ( {4} ) {5}", GetUniqueScript(), GetClusteredScript(), EscapeIdentifier(IndexName), EscapeIdentifier(TableName), Columns.GetColumnsList(true), GetWithOptionsScript())});
 		}
 
 		public override void DeleteFromDatabase()
 		{
 			// Drops from DB, the database this index was loaded from, not from a target passed in
 			// as CreateInDatabase takes.
-			DB.ExecuteNonQuery(new string[]{string.Format("DROP INDEX [{0}].[{1}]", this.TableName, this.IndexName)});
+			DB.ExecuteNonQuery(new string[]{string.Format("DROP INDEX [{0}].[{1}]", EscapeIdentifier(this.TableName), EscapeIdentifier(this.IndexName))});
 
 		}
 		public override StringCollection DependsOn()

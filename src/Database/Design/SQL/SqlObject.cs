@@ -73,7 +73,7 @@ namespace Selvoro.System.Database.Design.SQL
 			}
 			// Self references are excluded so an object never depends on itself and blocks the
 			// ordering.
-			DataRow[] rows = DB.SysDepends.Select(String.Format("Name='{0}' AND Name<>Depends_On_Name", this.Name));
+			DataRow[] rows = DB.SysDepends.Select(String.Format("Name='{0}' AND Name<>Depends_On_Name", this.Name.Replace("'", "''")));
 			
 			foreach(DataRow r in rows)
 				result.Add(((string)r["Depends_On_XType"]).Trim() + "." + r["Depends_On_Name"]);
@@ -164,7 +164,7 @@ namespace Selvoro.System.Database.Design.SQL
 						OBJECTPROPERTY(o.id, 'IsMsShipped')=0
 					", "Name", "colid");
 
-			DataRow[] rows = this.DB.Cache.Tables["SqlCommentObject_SysComments"].Select(String.Format("Name='{0}'", Name));
+			DataRow[] rows = this.DB.Cache.Tables["SqlCommentObject_SysComments"].Select(String.Format("Name='{0}'", Name.Replace("'", "''")));
 			if(rows == null || rows.Length == 0)
 				throw new ArgumentOutOfRangeException("Name", Name, String.Format("Cannot find object '{0}' in database '{1}'", Name, DB.Name));
 			// Properties are reset before reading, so values from a previous load don't linger.

@@ -180,12 +180,13 @@ namespace Selvoro.System.Database.Design.SQL
 		
 		public override void DeleteFromDatabase()
 		{
-			// The REVOKE has no GRANT OPTION or CASCADE clause.
+			// A permission given WITH GRANT OPTION can only be revoked with CASCADE.
 			DB.ExecuteNonQuery (new string[] {
-				string.Format ("REVOKE {0} ON [{1}] TO [{2}]", 
+				string.Format ("REVOKE {0} ON [{1}] TO [{2}]{3}", 
 					ActionType, 
 					ObjectName.Replace("]", "]]"), 
-					SecurityAccount.Replace("]", "]]"))});
+					SecurityAccount.Replace("]", "]]"),
+					WithGrantOption ? " CASCADE" : "")});
 		}
 
 		/// <summary>

@@ -33,10 +33,10 @@ namespace Selvoro.System.Database.Design.SQL
 			IsClustered = (int)Rows[0]["Is_Clustered"] != 0;
 			
 			// The rows are kept in the order Select returns them, and each one becomes an index
-			// column with its name in brackets.
+			// column with its name in brackets, "]" doubled.
 			foreach(DataRow Row in Rows)
 				Columns.Add (new SqlIndexColumn
-				("[" + Row["Column_Name"] + "]", (string)Row["Column_Order"] == "DESC"));
+				("[" + EscapeIdentifier((string)Row["Column_Name"]) + "]", (string)Row["Column_Order"] == "DESC"));
 		}
 
 		public override void CreateInDatabase(DatabaseDesign db)

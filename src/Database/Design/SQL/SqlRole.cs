@@ -71,10 +71,11 @@ namespace Selvoro.System.Database.Design.SQL
 		{
 			string Script;
 
-			// An application role is created with an empty password. A standard role is created
-			// with sp_addrole.
+			// An application role is created with a random password made on the server, which nobody
+			// knows until it is set with sp_approlepassword. A standard role is created with
+			// sp_addrole.
 			if(IsAppRole)
-				Script = @"EXEC sp_addapprole '{0}',''";
+				Script = @"DECLARE @password sysname SET @password = CONVERT(sysname, NEWID()) EXEC sp_addapprole '{0}', @password";
 			else
 				Script = @"EXEC sp_addrole '{0}'";
 			

@@ -181,6 +181,8 @@ namespace Selvoro.System.Database.Design.SQL
 		public object Clone()
 		{
 			SqlTable table = new SqlTable(this.Name);
+			// Given its own column set, so the clone never loads columns from a database.
+			table._columns = new SqlTableColumnsCollection();
 			foreach(SqlColumn column in this.Columns)
 				table.Columns.Add ((SqlColumn)column.Clone());
 			return table;

@@ -32,7 +32,7 @@ namespace Selvoro.System.Database.Design.SQL
 	
 			foreach(DataRow Row in Rows)
 				Columns.Add (new SqlIndexColumn
-					("[" + Row["Column_Name"] + "]", (string)Row["Column_Order"] == "DESC"));
+					("[" + EscapeIdentifier((string)Row["Column_Name"]) + "]", (string)Row["Column_Order"] == "DESC"));
 		}
 
 		public override void CreateInDatabase(DatabaseDesign db)
