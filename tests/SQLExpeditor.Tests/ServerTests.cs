@@ -19,14 +19,19 @@ namespace SQLExpeditor.Tests
 			driver.Form.WindowsAuthentication = windowsAuthentication;
 			driver.Press("nextButton");
 		}
-		private static void WalkToFinalPage(WizardDriver driver, string server, string userDatabase, string newDatabase)
+		private static void WalkToSettingsPage(WizardDriver driver, string server, bool windowsAuthentication, string newDatabase, params string[] userDatabases)
 		{
-			ConnectTo(driver, server, true);
+			ConnectTo(driver, server, windowsAuthentication);
 			CheckedListBox list = driver.Control<CheckedListBox>("DatabaseListCheckedListBox");
-			list.SetItemChecked(list.Items.IndexOf(userDatabase), true);
+			foreach(string userDatabase in userDatabases)
+				list.SetItemChecked(list.Items.IndexOf(userDatabase), true);
 			driver.Press("nextButton");
 			driver.Form.NewSchemaDatabaseName = newDatabase;
 			driver.Press("nextButton");
+		}
+		private static void WalkToFinalPage(WizardDriver driver, string server, string userDatabase, string newDatabase)
+		{
+			WalkToSettingsPage(driver, server, true, newDatabase, userDatabase);
 			driver.Press("nextButton");
 		}
 
@@ -158,13 +163,7 @@ namespace SQLExpeditor.Tests
 				{
 					using(WizardDriver driver = new WizardDriver())
 					{
-						ConnectTo(driver, server.Server, false);
-						CheckedListBox list = driver.Control<CheckedListBox>("DatabaseListCheckedListBox");
-						list.SetItemChecked(list.Items.IndexOf("Cycle"), true);
-						list.SetItemChecked(list.Items.IndexOf("OlderUser"), true);
-						driver.Press("nextButton");
-						driver.Form.NewSchemaDatabaseName = "NewerReference";
-						driver.Press("nextButton");
+						WalkToSettingsPage(driver, server.Server, false, "NewerReference", "Cycle", "OlderUser");
 						driver.Control<TextBox>("QueryTimeoutTextBox").Text = "";
 						driver.Press("nextButton");
 						Assert.Same(driver.Control<object>("SettingsWizardPage"), driver.Page);
