@@ -517,7 +517,7 @@ namespace Selvoro.System.Database.Design
 		/// Same ordering as DatabaseDesign.GetObjectsInDependancyOrder but reads DependsOn directly
 		/// rather than the cached dependency table.
 		/// </summary>
-		public ArrayList GetObjectsInDependancyOrder1()
+		public ArrayList GetObjectsInDependancyOrder()
 		{
 			ArrayList result = new ArrayList(this.Count);
 			ArrayList objects = new ArrayList(this.Values);
