@@ -45,7 +45,7 @@ namespace Selvoro.System.Database.Design.SQL
 				NotForReplication = ((int)r["Not_For_Replication"]==0 ? false : true);
 				Columns = LoadColumnList(Name);
 				ReferencedTableName = (string)r["Referenced_Table_Name"];
-				_referencedConstratinName = (string)r["Referenced_Constraint_Name"];
+				_referencedConstraintName = (string)r["Referenced_Constraint_Name"];
 
 				_referencedConstraintXType = ((string)r["Referenced_Constraint_XType"]).Trim();
 
@@ -53,12 +53,12 @@ namespace Selvoro.System.Database.Design.SQL
 				// The referenced columns are taken from the unique or primary key object that this
 				// key points to, found by the key "XType.Name", so that object must already be in
 				// DB.Objects.
-				ReferencedColumns = ((SqlIndexedObject)DB.Objects[_referencedConstraintXType + "." + _referencedConstratinName]).Columns;
+				ReferencedColumns = ((SqlIndexedObject)DB.Objects[_referencedConstraintXType + "." + _referencedConstraintName]).Columns;
 			}
 
 		}
 		private string _referencedConstraintXType = "";
-		private string _referencedConstratinName = "";
+		private string _referencedConstraintName = "";
 
         
 		#endregion
@@ -85,7 +85,7 @@ namespace Selvoro.System.Database.Design.SQL
 			if (!Loaded) Load ();
 			// Adds the referenced key as a dependency so it is created before this foreign key;
 			// the name is empty only when nothing was loaded.
-			if (_referencedConstratinName != "") s.Add(_referencedConstraintXType + "." + _referencedConstratinName);
+			if (_referencedConstraintName != "") s.Add(_referencedConstraintXType + "." + _referencedConstraintName);
 			return s;
 		}
 		public override void CreateInDatabase(DatabaseDesign db)
