@@ -63,11 +63,11 @@ namespace Selvoro.System.Database.Design.SQL
 			if(!(newSchema is SqlTable))
 				throw new ArgumentException ("SqlTable.UpdateTo accepts only SqlTable objects");
 				
-			SqlTable Z = (SqlTable)newSchema;
+			SqlTable NewTable = (SqlTable)newSchema;
 			
 			// Equals compares columns only, so an identical column set leaves the database
 			// untouched.
-			if(Equals(Z))
+			if(Equals(NewTable))
 				return; // No change
 			
 			// Remove dependancies
@@ -86,7 +86,7 @@ namespace Selvoro.System.Database.Design.SQL
 			Debug.WriteLine (string.Format ("SqlTable.UpdateTo - update columns"));
 			// Columns are added or altered first. Dropping happens after, and only when
 			// DropOldObjects is set.
-			foreach(SqlColumn Column in Z.Columns)
+			foreach(SqlColumn Column in NewTable.Columns)
 				if(Columns.Contains (Column.Name))
 				{
 					if(Column != Columns[Column.Name])
@@ -100,7 +100,7 @@ namespace Selvoro.System.Database.Design.SQL
 			if(DB.DropOldObjects)
 			{
 				foreach(SqlColumn Column in Columns)
-					if(!Z.Columns.Contains (Column.Name))
+					if(!NewTable.Columns.Contains (Column.Name))
 						Column.DeleteFromDatabase();
 			}
 			
@@ -109,7 +109,7 @@ namespace Selvoro.System.Database.Design.SQL
 			// After the changes, the column set is rebuilt from clones of the new columns, each
 			// one re-parented to this table.
 			Columns.Clear();
-			foreach(SqlColumn Column in Z.Columns)
+			foreach(SqlColumn Column in NewTable.Columns)
 			{
 				SqlColumn NewColumn = (SqlColumn)Column.Clone();
 				NewColumn.Table = this;
