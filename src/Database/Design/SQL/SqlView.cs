@@ -32,13 +32,13 @@ namespace Selvoro.System.Database.Design.SQL
 			int offset = clause.IndexOf("CREATE", 0, 6);
 			if (offset != -1)
 			{
-				StringBuilder afterRealAlter = new StringBuilder(clause).Replace("CREATE", "ALTER", 0, 6);
+				StringBuilder alterClause = new StringBuilder(clause).Replace("CREATE", "ALTER", 0, 6);
 				// The SET options are run before ALTER VIEW, because SQL Server stores them with
 				// the view.
 				DB.ExecuteNonQuery (new string[] {
 													 "SET QUOTED_IDENTIFIER " + New.QuotedIdent,
 													 "SET ANSI_NULLS " + New.AnsiNulls,
-													 afterRealAlter.ToString(),
+													 alterClause.ToString(),
 												 });
 			}
 			else
