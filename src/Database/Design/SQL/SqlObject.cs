@@ -90,33 +90,32 @@ namespace Selvoro.System.Database.Design.SQL
 		}
 
 		/// <summary>
-		/// First column is an enum name followed by a comma that ConvertTypeToXType trims before
-		/// comparing.
+		/// Each enum name beside its xtype code.
 		/// </summary>
 		private static string[,] ObjectTypeCodes =
 		{
-			{"Primary_Key_Constraint,","PK"},
-			{"Check_Constraint,","C"},
-			{"Default_Constraint,","D"},
-			{"Foreign_Key_Constraint,","F"},
-			{"Unique_Constraint,","UQ"},
-			{"Log,","L"},
-			{"Scalar_Function,","FN"},
-			{"Inlined_Table_Function,","IF"},
-			{"Table_Function,","TF"},
-			{"Stored_Procedure,","P"},
-			{"Replication_Filter_Stored_Procedure,","RF"},
-			{"System_Table,","S"},
-			{"Trigger,","TR"},
-			{"User_Table,","U"},
-			{"View,","V"},
+			{"Primary_Key_Constraint","PK"},
+			{"Check_Constraint","C"},
+			{"Default_Constraint","D"},
+			{"Foreign_Key_Constraint","F"},
+			{"Unique_Constraint","UQ"},
+			{"Log","L"},
+			{"Scalar_Function","FN"},
+			{"Inlined_Table_Function","IF"},
+			{"Table_Function","TF"},
+			{"Stored_Procedure","P"},
+			{"Replication_Filter_Stored_Procedure","RF"},
+			{"System_Table","S"},
+			{"Trigger","TR"},
+			{"User_Table","U"},
+			{"View","V"},
 			{"Extended_Stored_Procedure","X"}
 		};
 
 		public static string ConvertTypeToXType(SqlObject.ObjectType ObjType)
 		{
 			for(int i=0;i<=ObjectTypeCodes.GetUpperBound(0);i++)
-				if(ObjectTypeCodes[i,0].TrimEnd(',') == ObjType.ToString())
+				if(ObjectTypeCodes[i,0] == ObjType.ToString())
 					return ObjectTypeCodes[i,1];
 			// An enum value with no entry gives an empty string.
 			return "";
