@@ -236,7 +236,7 @@ namespace Selvoro.System.Database.Design.SQL{
 
 			_sysColumns = null;
 			_sysComments = null;
-			_sysConstraintColumnUsage = null;;
+			_sysConstraintColumnUsage = null;
 			_sysConstraints = null;
 			_sysDepends = null;
 			_sysIndexColumns = null;
