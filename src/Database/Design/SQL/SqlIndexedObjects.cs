@@ -98,8 +98,8 @@ namespace Selvoro.System.Database.Design.SQL
 		{
 			if (!(other is SqlIndexedObject)) return true;
 
-			SqlIndexedObject otherx = (SqlIndexedObject)other;
-			if (otherx.Name != Name || otherx.IsClustered != IsClustered) return true;
+			SqlIndexedObject otherObject = (SqlIndexedObject)other;
+			if (otherObject.Name != Name || otherObject.IsClustered != IsClustered) return true;
 
 			return false;
 		}
