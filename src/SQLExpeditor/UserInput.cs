@@ -694,7 +694,7 @@ namespace SQLExpeditor
 			if(frm.ShowDialog()== DialogResult.OK)
 			{
 				this.ServerNameComboBox.Text = frm.SelectedServer;
-				if(!this.ServerNameComboBox.Items.Contains(this.ServerNameComboBox.Text.ToString()))
+				if(!this.ServerNameComboBox.Items.Contains(this.ServerNameComboBox.Text))
 					this.AddServerToList(frm.SelectedServer);
 			}
 		}
